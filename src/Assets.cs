@@ -9,6 +9,7 @@ namespace StarPointer;
 internal static partial class Assets
 {
     internal static readonly Sprite[] Skins = new Sprite[2];
+    internal static Sprite For(uint skin) => Skins[skin];
     internal static void Load()
     {
         for (int i = 0; i < 2; i++)

@@ -27,3 +27,4 @@ public sealed class BurstFire
         return ShotKind.PaidFirst;
     }
 }
+public enum ShotKind { None, PaidFirst, PaidFollowup, Gray }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using R2API.Networking.Interfaces;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -5,7 +5,6 @@ using EntityStates;
 using R2API;
 using R2API.Utils;
 using RoR2;
-using RoR2.CharacterAI;
 using RoR2.Skills;
 using RoR2.UI;
 using PassivePlayers;
