@@ -30,6 +30,7 @@ internal static class PointerView
     static bool cameraBound;
     static bool boundPoseReady;
     static int inputFrame = -1;
+    static int blendFrame = -1;
     static bool haveMouse;
     static CameraState boundPose;
     static Vector2 previousMouse;
@@ -244,7 +245,7 @@ internal static class PointerView
     static void Calculate(CharacterBody watched, ref CameraState state)
     {
         // In follow mode the pose is eased toward the relayed one with a frame-rate-independent
-        // rate of 18 per second.
+        // rate of 18 per second, once per frame; further calls in the same frame reuse the pose.
         if (cameraBound && CameraRelay.Get(watched, out var exactPose))
         {
             if (!boundPoseReady)
@@ -252,7 +253,8 @@ internal static class PointerView
                 boundPose = exactPose;
                 boundPoseReady = true;
             }
-            var blend = 1 - Mathf.Exp(-18 * Time.unscaledDeltaTime);
+            var blend = blendFrame == Time.frameCount ? 0 : 1 - Mathf.Exp(-18 * Time.unscaledDeltaTime);
+            blendFrame = Time.frameCount;
             boundPose.position = Vector3.Lerp(boundPose.position, exactPose.position, blend);
             boundPose.rotation = Quaternion.Slerp(boundPose.rotation, exactPose.rotation, blend);
             boundPose.fov = Mathf.Lerp(boundPose.fov, exactPose.fov, blend);
