@@ -118,7 +118,7 @@ public sealed class PointerActor : NetworkBehaviour {
             healingAlly.teamComponent.teamIndex == Body.teamComponent.teamIndex &&
             !PassivePlayers.PassivePlayerAPI.IsPassive(healingAlly) &&
             shake.Healing(Time.fixedTime) && !Physics.Linecast(ray.origin, healingAlly.corePosition, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
-          if (healingAlly.healthComponent.Heal(healingAlly.healthComponent.fullHealth * .01f * Time.fixedDeltaTime, default, true) > 0f)
+          if (healingAlly.healthComponent.Heal(healingAlly.healthComponent.fullHealth * Rules.HealFractionPerSecond * Time.fixedDeltaTime, default, true) > 0f)
             HealingFeedback.Show(healingAlly);
       } else { holding = false; shooting = false; shake.Reset(); healingAlly = null; burst.Step(Time.fixedTime, false, false, false, Plugin.ShotInterval); }
     }

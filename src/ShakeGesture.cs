@@ -42,6 +42,6 @@ public sealed class ShakeGesture
     /// <summary>
     /// Healing needs over 0.5 s of accumulated shaking, and every timing condition still fresh.
     /// </summary>
-    public bool Healing(float now) => Progress > .5f && now - lastAt <= Forgiveness && now - lastNear <= Forgiveness
+    public bool Healing(float now) => Progress > Warmup && now - lastAt <= Forgiveness && now - lastNear <= Forgiveness
         && now - lastMotion <= Forgiveness && now - lastReverse <= Forgiveness;
 }

@@ -79,7 +79,7 @@ public sealed class StarBit : NetworkBehaviour
         // damage and the player team.
         bit.damage = owner ? owner.damage * Plugin.ShotDamage * (grayShot ? .25f : 1f) : 0f;
         bit.crit = owner ? owner.crit : 0f;
-        bit.expiresAt = Time.fixedTime + (shot ? 3f : 30f);
+        bit.expiresAt = Time.fixedTime + (shot ? 3f : Rules.CollectibleLifetime);
         value.SetActive(true);
         NetworkServer.Spawn(value);
         return bit;
@@ -91,8 +91,8 @@ public sealed class StarBit : NetworkBehaviour
     }
     internal static void Collect(PointerActor actor, Ray ray)
     {
-        // Picks the nearest unfired shard within 1.5 units of the ray (2.25 = 1.5²), between the
-        // origin and the visible range plus 0.1.
+        // Picks the nearest unfired shard within Rules.CollectRadius (1.5 units) of the ray,
+        // between the origin and the visible range plus 0.1.
         float range = PointerActions.VisibleRange(ray);
         StarBit best = null; float bestDistance = float.MaxValue;
         foreach (StarBit bit in All)
@@ -101,7 +101,7 @@ public sealed class StarBit : NetworkBehaviour
             Vector3 offset = bit.transform.position - ray.origin;
             float along = Vector3.Dot(offset, ray.direction);
             if (along < 0 || along > range + .1f) continue;
-            if ((offset - ray.direction * along).sqrMagnitude > 2.25f) continue;
+            if ((offset - ray.direction * along).sqrMagnitude > Rules.CollectRadius * Rules.CollectRadius) continue;
             if (along >= bestDistance) continue;
             bestDistance = along; best = bit;
         }

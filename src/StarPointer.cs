@@ -58,7 +58,7 @@ namespace StarPointer
             ContentAddition.AddEntityState<PointerSkill>(out _);
             var locator = BodyPrefab.GetComponent<SkillLocator>(); locator.passiveSkill.enabled = true; locator.passiveSkill.skillNameToken = "SP_PASSIVE"; locator.passiveSkill.skillDescriptionToken = "SP_PASSIVE_DESC"; locator.passiveSkill.icon = Assets.Skins[0];
             var names = new[] { "HOLD", "SHOOT", "ALIGN", "CYCLE" };
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < names.Length; i++)
             {
                 // Each skill uses zero stock and no recharge, so it can always fire. Only HOLD and
                 // SHOOT, the first two, count as combat skills.
@@ -178,9 +178,9 @@ namespace StarPointer
                 if (!body || body == actor.Body || !body.healthComponent || !body.healthComponent.alive || body.teamComponent.teamIndex != actor.Body.teamComponent.teamIndex || PassivePlayerAPI.IsPassive(body)) return false;
                 var offset = (Vector3)body.corePosition - ray.origin;
                 var distance = Vector3.Dot(offset, ray.direction);
-                // The tolerance is the body radius, at least 0.5, plus 3. For example, a radius of
-                // 1 gives 4 units off the ray.
-                var tolerance = Mathf.Max(.5f, body.radius) + 3f;
+                // The tolerance is the body radius, at least 0.5, plus the healing halo of 3. For
+                // example, a radius of 1 gives 4 units off the ray.
+                var tolerance = Mathf.Max(.5f, body.radius) + Rules.HealingHalo;
                 // The body must sit ahead of the origin, within the visible range, and have no
                 // world geometry between it and the origin.
                 return distance >= 0f && distance <= range && (offset - ray.direction * distance).sqrMagnitude <= tolerance * tolerance && !Physics.Linecast(ray.origin, body.corePosition, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
