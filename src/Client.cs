@@ -55,7 +55,7 @@ internal static class PointerView
         // The cursor visibility getter is a property, so it is detoured with a raw Hook instead of
         // an On. event.
         visibilityHook = new Hook(typeof (MPEventSystem).GetProperty(nameof (MPEventSystem.isCursorVisible)).GetGetMethod(false), CursorVisible);
-        On.RoR2.CameraRigController.SetCameraState += CameraState;
+        On.RoR2.CameraRigController.SetCameraState += SetCameraState;
         On.RoR2.UI.MPEventSystem.LateUpdate += CursorUpdate;
         On.RoR2.PingerController.AttemptPing += Ping;
         On.RoR2.CameraRigController.ModifyAimRayIfApplicable += PreserveCursorRay;
@@ -93,7 +93,7 @@ internal static class PointerView
         return selected != null && selected && (selected.GetComponent<InputField>() || selected.GetComponent<TMP_InputField>());
     }
 
-    static void CameraState(On.RoR2.CameraRigController.orig_SetCameraState orig, CameraRigController rig, CameraState state)
+    static void SetCameraState(On.RoR2.CameraRigController.orig_SetCameraState orig, CameraRigController rig, CameraState state)
     {
         var actor = For(rig);
         if (actor == null || !actor || !actor.Body.healthComponent.alive)
@@ -406,7 +406,7 @@ internal static class PointerView
     /// </summary>
     internal static void Uninstall()
     {
-        On.RoR2.CameraRigController.SetCameraState -= CameraState;
+        On.RoR2.CameraRigController.SetCameraState -= SetCameraState;
         On.RoR2.UI.MPEventSystem.LateUpdate -= CursorUpdate;
         On.RoR2.PingerController.AttemptPing -= Ping;
         On.RoR2.CameraRigController.ModifyAimRayIfApplicable -= PreserveCursorRay;

@@ -156,7 +156,7 @@ public sealed class PointerActor : NetworkBehaviour {
         input.Cursor.x < 0f || input.Cursor.x > 8f || input.Cursor.y < 0f || input.Cursor.y > 1f) return;
     // The direction must be close to unit length, and the origin must be within 50 units of the
     // teammate (2500 = 50²).
-    var dist = input.Direction.magnitude; if (dist < .9f || dist > 1.1f ||
+    var length = input.Direction.magnitude; if (length < .9f || length > 1.1f ||
       (input.Origin - Watched.corePosition).sqrMagnitude > 2500f) return;
     ray = new Ray(input.Origin, input.Direction.normalized);
     acceptedAt = Time.fixedTime; holding = input.Enabled && input.Primary; shooting = input.Enabled && input.Secondary; inputEnabled = input.Enabled;

@@ -70,8 +70,8 @@ public sealed class StarBit : NetworkBehaviour
 
     static StarBit Create(Vector3 origin, bool shot, Vector3 speed, CharacterBody owner, bool grayShot = false)
     {
-        GameObject value = UnityEngine.Object.Instantiate(prefab, origin, Quaternion.identity);
-        StarBit bit = value.GetComponent<StarBit>();
+        GameObject instance = UnityEngine.Object.Instantiate(prefab, origin, Quaternion.identity);
+        StarBit bit = instance.GetComponent<StarBit>();
         bit.fired = shot; bit.gray = grayShot; bit.velocity = speed; bit.position = origin; bit.attacker = owner;
         bit.colorIndex = (byte)UnityEngine.Random.Range(0, 7);
         bit.team = owner ? owner.teamComponent.teamIndex : TeamIndex.Player;
@@ -80,8 +80,8 @@ public sealed class StarBit : NetworkBehaviour
         bit.damage = owner ? owner.damage * Plugin.ShotDamage * (grayShot ? .25f : 1f) : 0f;
         bit.crit = owner ? owner.crit : 0f;
         bit.expiresAt = Time.fixedTime + (shot ? 3f : Rules.CollectibleLifetime);
-        value.SetActive(true);
-        NetworkServer.Spawn(value);
+        instance.SetActive(true);
+        NetworkServer.Spawn(instance);
         return bit;
     }
     internal static void Fire(PointerActor actor, Ray ray, bool grayShot)
@@ -173,7 +173,7 @@ public sealed class StarBit : NetworkBehaviour
         {
             seekAt = Time.fixedTime + .1f;
             homingTarget = null;
-            float bestDot = 0f;
+            float bestScore = 0f;
             Vector3 direction = velocity.normalized;
             foreach (CharacterBody body in CharacterBody.readOnlyInstancesList)
             {
@@ -190,8 +190,8 @@ public sealed class StarBit : NetworkBehaviour
                 // Alignment dominates; the distance term only breaks near-ties, favouring closer
                 // bodies.
                 float score = alignment - distance * .001f;
-                if (score <= bestDot) continue;
-                bestDot = score; homingTarget = body;
+                if (score <= bestScore) continue;
+                bestScore = score; homingTarget = body;
             }
         }
         if (!homingTarget || !homingTarget.healthComponent.alive) return;

@@ -55,12 +55,12 @@ internal static class StarBitVisual
         }
         foreach (Transform child in source)
         {
-            Transform child_ = new GameObject(child.name).transform;
-            child_.SetParent(destination, false);
-            child_.localPosition = child.localPosition;
-            child_.localRotation = child.localRotation;
-            child_.localScale = child.localScale;
-            Copy(child, child_);
+            Transform childCopy = new GameObject(child.name).transform;
+            childCopy.SetParent(destination, false);
+            childCopy.localPosition = child.localPosition;
+            childCopy.localRotation = child.localRotation;
+            childCopy.localScale = child.localScale;
+            Copy(child, childCopy);
         }
     }
     /// <summary>
@@ -69,13 +69,13 @@ internal static class StarBitVisual
     /// </summary>
     static void Configure(MeshRenderer copy, Renderer source)
     {
-        Material[] source_ = source.sharedMaterials;
-        Material[] materials_ = new Material[source_.Length];
-        for (int i = 0; i < source_.Length; i++)
+        Material[] sourceMaterials = source.sharedMaterials;
+        Material[] clones = new Material[sourceMaterials.Length];
+        for (int i = 0; i < sourceMaterials.Length; i++)
         {
-            if (!materials.TryGetValue(source_[i], out Material material))
+            if (!materials.TryGetValue(sourceMaterials[i], out Material material))
             {
-                material = new Material(source_[i]) { name = "Star Bit " + source_[i].name };
+                material = new Material(sourceMaterials[i]) { name = "Star Bit " + sourceMaterials[i].name };
                 foreach (string slot in new[] { "_MainTex", "_EmTex" })
                     if (material.HasProperty(slot))
                     {
@@ -87,11 +87,11 @@ internal static class StarBitVisual
                 material.EnableKeyword("DITHER");
                 if (material.HasProperty("_DitherOn")) material.SetFloat("_DitherOn", 1f);
                 if (material.HasProperty("_Fade")) material.SetFloat("_Fade", 1f);
-                materials.Add(source_[i], material);
+                materials.Add(sourceMaterials[i], material);
             }
-            materials_[i] = material;
+            clones[i] = material;
         }
-        copy.sharedMaterials = materials_;
+        copy.sharedMaterials = clones;
         copy.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         copy.receiveShadows = false;
     }
@@ -126,21 +126,21 @@ internal static class StarBitVisual
     }
     internal static Transform Create(Transform parent, byte colorIndex, bool gray)
     {
-        GameObject value = UnityEngine.Object.Instantiate(template, parent, false);
-        value.name = "Star Bit model";
+        GameObject model = UnityEngine.Object.Instantiate(template, parent, false);
+        model.name = "Star Bit model";
         // Any byte wraps into the seven-colour palette; gray shots ignore the index.
         Color color = gray ? new Color(.6f, .6f, .6f) : palette[colorIndex % palette.Length];
         MaterialPropertyBlock block = new();
         foreach (string slot in new[] { "_Color", "_EmColor", "_EmissionColor", "_TintColor" }) block.SetColor(slot, color);
-        foreach (Renderer renderer in value.GetComponentsInChildren<Renderer>(true)) renderer.SetPropertyBlock(block);
+        foreach (Renderer renderer in model.GetComponentsInChildren<Renderer>(true)) renderer.SetPropertyBlock(block);
         GameObject emitter = new("Star Bit glow");
-        emitter.transform.SetParent(value.transform, false);
+        emitter.transform.SetParent(model.transform, false);
         Light light = emitter.AddComponent<Light>();
         light.type = LightType.Point; light.color = color; light.range = 4.5f; light.intensity = 2f;
         light.shadows = LightShadows.None; light.renderMode = LightRenderMode.ForcePixel; light.cullingMask = -1;
-        visuals.Add(new Visual { Root = value.transform, Renderers = value.GetComponentsInChildren<Renderer>(true), Light = light });
-        value.SetActive(true);
-        return value.transform;
+        visuals.Add(new Visual { Root = model.transform, Renderers = model.GetComponentsInChildren<Renderer>(true), Light = light });
+        model.SetActive(true);
+        return model.transform;
     }
     /// <summary>
     /// Applies per-camera fade and light limits; disposing the returned scope restores the saved

@@ -113,8 +113,8 @@ namespace StarPointer
             // subtracted so a holdout zone waits only for real players; for example 3 counted with
             // 1 pointer gives 2. The result is clamped so it never goes below zero.
             int living = orig(team);
-            foreach (var team_member in TeamComponent.GetTeamMembers(team))
-                if (team_member.body && team_member.body.isPlayerControlled && team_member.body.GetComponent<PointerActor>()) living--;
+            foreach (var member in TeamComponent.GetTeamMembers(team))
+                if (member.body && member.body.isPlayerControlled && member.body.GetComponent<PointerActor>()) living--;
             return Mathf.Max(0, living);
         }
         static void AddLanguage()

@@ -16,7 +16,7 @@ internal static class TerrainRegions
     /// </summary>
     internal static List<Region> Partition(IReadOnlyList<Region> windows)
     {
-        List<Region> result = new();
+        List<Region> clamped = new();
         SortedSet<float> edges = new() { 0f, 1f };
         foreach (Region source in windows)
         {
@@ -24,7 +24,7 @@ internal static class TerrainRegions
             float bottom = Math.Min(1f, source.Bottom), right = Math.Min(1f, source.Right);
             // Windows are clamped to 0..1; empty or inverted ones are dropped and add no edges.
             if (left >= right || top >= bottom) continue;
-            result.Add(new Region(left, top, right, bottom));
+            clamped.Add(new Region(left, top, right, bottom));
             edges.Add(top); edges.Add(bottom);
         }
         List<Region> stencil = new();
@@ -34,7 +34,7 @@ internal static class TerrainRegions
             float top = rows[row - 1], bottom = rows[row], middle = (top + bottom) * .5f;
             // Sampling the band middle is enough, since no window edge lies strictly inside a
             // band.
-            List<Region> active = result.FindAll(region => region.Top <= middle && region.Bottom >= middle);
+            List<Region> active = clamped.FindAll(region => region.Top <= middle && region.Bottom >= middle);
             active.Sort((a, b) => a.Left.CompareTo(b.Left));
             float cut = 0f, faded = 0f, runRight = 0f;
             foreach (Region region in active)
