@@ -54,7 +54,7 @@ internal static class PointerView
     {
         // The cursor visibility getter is a property, so it is detoured with a raw Hook instead of
         // an On. event.
-        visibilityHook = new Hook(typeof (MPEventSystem).GetProperty(nameof (MPEventSystem.isCursorVisible)).GetGetMethod(false), CursorVisible);
+        visibilityHook = new Hook(typeof(MPEventSystem).GetProperty(nameof(MPEventSystem.isCursorVisible)).GetGetMethod(false), CursorVisible);
         On.RoR2.CameraRigController.SetCameraState += SetCameraState;
         On.RoR2.UI.MPEventSystem.LateUpdate += CursorUpdate;
         On.RoR2.PingerController.AttemptPing += Ping;
@@ -125,7 +125,7 @@ internal static class PointerView
         }
         // Until a relayed pose arrives the orbit uses a fallback pose, so it is aligned again once
         // one is available.
-        if (waitingForPose && CameraRelay.Get(watched, out var remoteState)) Align(watched);
+        if (waitingForPose && CameraRelay.Get(watched, out _)) Align(watched);
         var blocked = Blocked(rig);
         // SetCameraState can run more than once per frame; input is read and edge flags updated
         // only on the first call.

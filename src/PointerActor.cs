@@ -164,7 +164,7 @@ public sealed class PointerActor : NetworkBehaviour {
     else {
       var target = PointerActions.HealingAlly(this, ray, healingAlly);
       if (target && target != healingAlly) { healingAlly = target; shake.Reset(); }
-      shake.Sample(Time.fixedTime, input.Cursor.x, input.Cursor.y, (bool)target); }
+      shake.Sample(Time.fixedTime, input.Cursor.x, input.Cursor.y, target); }
     // Interactions need click plus primary and are spaced at least 0.35 s apart.
     if (input.Enabled && input.Click && input.Primary && Time.fixedTime >= interactAt) { interactAt = Time.fixedTime + .35f; PointerActions.Interact(this, ray); } }
 

@@ -215,7 +215,7 @@ public sealed class StarBit : NetworkBehaviour
         float turn = fired ? 4f : 1f;
         float tick = Time.time * turn;
         // netId offsets rotation and bob phase so shards do not spin in step.
-        float angle = (float)netId.Value * 37f;
+        float angle = netId.Value * 37f;
         visual.localRotation = Quaternion.Euler(
             angle + tick * 60f, angle + tick * 90f, angle + tick * 120f);
         if (!fired) visual.localPosition = Vector3.up * (Mathf.Sin(Time.time * 3f + netId.Value) * .15f);
